@@ -498,7 +498,6 @@ public class MainForm : Form
             using var dlg = new FolderBrowserDialog
             {
                 Description            = "Ordner wählen",
-                UseDescriptionForTitle = true,
                 ShowNewFolderButton    = true
             };
             if (Directory.Exists(currentPath))
@@ -572,6 +571,7 @@ public class MainForm : Form
                 srcCell.Value = pSource;
             }
             RefreshProfileDropdowns();
+            gridProfiles.RefreshEdit();   // Mono: der Editor der aktuellen Zelle hält sonst den Wert von vor Rows.Add
 
             // Accounts
             gridAccounts.Rows.Clear();

@@ -1,0 +1,7 @@
+namespace MailPrintConfig;
+
+internal static class Program
+{
+    [STAThread]
+    private static void Main() => Application.Run(new MainForm());
+}
