@@ -8,12 +8,12 @@ public sealed class Sumatra : IDisposable
     public string Dir { get; } = Directory.CreateTempSubdirectory("mailprint-").FullName;
     public string ExePath => Path.Combine(Dir, "SumatraPDF.exe");
 
-    public Sumatra()
-    {
-        var repo = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(repo, "MailPrint.slnx"))) repo = Path.GetDirectoryName(repo)!;
-        File.Copy(Path.Combine(repo, "stubs", "SumatraPDF.exe"), ExePath);
-    }
+    public static string Repo { get; } = FindRepo(AppContext.BaseDirectory);
+
+    private static string FindRepo(string dir) =>
+        File.Exists(Path.Combine(dir, "MailPrint.slnx")) ? dir : FindRepo(Path.GetDirectoryName(dir)!);
+
+    public Sumatra() => File.Copy(Path.Combine(Repo, "stubs", "SumatraPDF.exe"), ExePath);
 
     /// <summary>Die Einstellungen der Tests: Profil "Buero" (das erste) und "Lager".</summary>
     public MailPrintOptions Options() => new()
