@@ -77,11 +77,12 @@ public sealed class Dovecot : IDisposable
         Username = $"{user}@example.test", Password = "secret", PrinterProfileName = profile,
     };
 
-    /// <summary>Legt eine Mail mit PDF-Anhang in den Posteingang des Benutzers.</summary>
-    public async Task DeliverAsync(string user, string from, string subject)
+    /// <summary>Legt eine Mail mit PDF-Anhang in den Posteingang des Benutzers, auf Wunsch dahinter einen, der kein PDF ist.</summary>
+    public async Task DeliverAsync(string user, string from, string subject, bool brokenAttachment = false)
     {
         var body = new BodyBuilder { TextBody = "Anbei." };
         body.Attachments.Add("rechnung.pdf", Sumatra.Pdf);
+        if (brokenAttachment) body.Attachments.Add("kaputt.pdf", "kein PDF"u8.ToArray());
         var message = new MimeMessage { Subject = subject, Body = body.ToMessageBody() };
         message.From.Add(MailboxAddress.Parse(from));
         message.To.Add(MailboxAddress.Parse($"{user}@example.test"));

@@ -39,15 +39,16 @@ public class MailPollingTests(Dovecot dovecot) : IClassFixture<Dovecot>, IDispos
     }
 
     [Fact]
-    public async Task Imap_DeleteAfterPrint_RemovesTheMail()
+    public async Task Imap_DeleteAfterPrint_RemovesTheMails_AlsoOneWithAnAttachmentThatFailsToPrint()
     {
-        await dovecot.DeliverAsync("imapdel", "kunde@example.test", "Rechnung");
+        await dovecot.DeliverAsync("imapdel", "kunde@example.test", "Rechnung 1", brokenAttachment: true);
+        await dovecot.DeliverAsync("imapdel", "kunde@example.test", "Rechnung 2");
         var options = _sumatra.Options();
         options.Accounts = [dovecot.Account("imapdel")];
 
         await Service(options).PollAllAsync(CancellationToken.None);
 
-        Assert.Single(_sumatra.Jobs());
+        Assert.Equal(2, _sumatra.Jobs().Count);
         using var imap = await dovecot.ConnectAsync("imapdel");
         await imap.Inbox.OpenAsync(FolderAccess.ReadOnly);
         Assert.Equal(0, imap.Inbox.Count);

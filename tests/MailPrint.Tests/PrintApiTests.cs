@@ -71,6 +71,8 @@ public class PrintApiTests : IDisposable
 
         var url = await client.PostAsJsonAsync("/api/print/url", new { url = "kein-link" });
         Assert.Equal(HttpStatusCode.BadRequest, url.StatusCode);
+        var file = await client.PostAsJsonAsync("/api/print/url", new { url = "file:///etc/hostname" });
+        Assert.Equal(HttpStatusCode.BadRequest, file.StatusCode);
 
         var broken = await client.PostAsync("/api/print/upload", Upload("kein PDF"u8.ToArray(), "kaputt.pdf"));
         Assert.Equal(HttpStatusCode.InternalServerError, broken.StatusCode);
@@ -79,12 +81,16 @@ public class PrintApiTests : IDisposable
 
     // ── Per URL ──────────────────────────────────────────────────────────────
 
+    // Eine Adresse aus einem Dokumentationsnetz, nicht intern; .ci/run legt sie auf lo (siehe README).
+    private const string PublicAddress = "198.51.100.80";
+
     [Fact]
-    public async Task Url_PrintsThePdfServedThereWithTheFirstProfile()
+    public async Task Url_PrintsThePdfServedThereWithTheFirstProfile_ButFetchesNothingFromLocalhost()
     {
         using var server = new HttpListener();
         int port = Random.Shared.Next(20000, 40000);
         server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Prefixes.Add($"http://{PublicAddress}:{port}/");
         server.Start();
         _ = Task.Run(async () =>
         {
@@ -92,8 +98,13 @@ public class PrintApiTests : IDisposable
             await ctx.Response.OutputStream.WriteAsync(Sumatra.Pdf);
             ctx.Response.Close();
         });
+        var client = Service();
 
-        var response = await Service().PostAsJsonAsync("/api/print/url", new { url = $"http://127.0.0.1:{port}/lieferschein.pdf" });
+        var local = await client.PostAsJsonAsync("/api/print/url", new { url = $"http://127.0.0.1:{port}/lieferschein.pdf" });
+        Assert.NotEqual(HttpStatusCode.OK, local.StatusCode);
+        Assert.Empty(_sumatra.Jobs());
+
+        var response = await client.PostAsJsonAsync("/api/print/url", new { url = $"http://{PublicAddress}:{port}/lieferschein.pdf" });
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         var job = Assert.Single(_sumatra.Jobs());

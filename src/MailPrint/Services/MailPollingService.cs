@@ -133,6 +133,11 @@ public class MailPollingService : BackgroundService
                 });
                 printed = true;
             }
+            catch (Exception ex) when (!ct.IsCancellationRequested)
+            {
+                _logger.LogError(ex, "Postfach '{Account}': Druckfehler bei '{File}' in '{Subject}' von {From}",
+                                 account.Name, part.FileName, subject, from);
+            }
             finally { File.Delete(tempPath); }
         }
         return printed;
