@@ -346,7 +346,7 @@ public class MainForm : Form
         chkDelete        = AddCheck(tab, "Nach Druck löschen", ref y, true);
         chkMarkRead      = AddCheck(tab, "Als gelesen markieren", ref y, true);
         txtSumatraPath   = AddText(tab, "SumatraPDF Pfad", ref y);
-        var btnSumatra = Btn("…", 12 + LabelW + CtrlW + 4, y - RowH - 2, RowH);
+        var btnSumatra = Btn("…", Pad + LabelW + CtrlW + 4, y - RowH - 2, RowH);
         btnSumatra.Click += (_, _) =>
         {
             using var dlg  = new OpenFileDialog { Filter = "SumatraPDF.exe|SumatraPDF.exe|Alle|*.*" };
