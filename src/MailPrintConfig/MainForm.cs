@@ -563,8 +563,8 @@ public class MainForm : Form
                 if (!string.IsNullOrEmpty(pName))
                 {
                     var ps = new PrinterSettings { PrinterName = pName };
-                    foreach (PaperSource src2 in ps.PaperSources)
-                        srcCell.Items.Add(src2.SourceName);
+                    foreach (PaperSource src in ps.PaperSources)
+                        srcCell.Items.Add(src.SourceName);
                 }
                 if (!srcCell.Items.Contains(pSource) && !string.IsNullOrEmpty(pSource))
                     srcCell.Items.Add(pSource);
