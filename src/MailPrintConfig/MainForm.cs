@@ -555,8 +555,8 @@ public class MainForm : Form
                 string pAllow  = string.Join(", ", (t["AllowedSenders"] as JArray ?? []).Select(x => x.ToString()));
                 string pBlock  = string.Join(", ", (t["BlockedSenders"] as JArray ?? []).Select(x => x.ToString()));
                 if (!printerCol.Items.Contains(pName) && !string.IsNullOrEmpty(pName)) printerCol.Items.Add(pName);
-                int r = gridProfiles.Rows.Add((t["Name"]?.ToString() ?? ""), pName, "",
-                    (t["Copies"]?.ToString() ?? "1"), DuplexToDisplay(t["Duplex"]?.ToString()), pAllow, pBlock);
+                int r = gridProfiles.Rows.Add(t["Name"]?.ToString() ?? "", pName, "",
+                    t["Copies"]?.ToString() ?? "1", DuplexToDisplay(t["Duplex"]?.ToString()), pAllow, pBlock);
                 var srcCell = (DataGridViewComboBoxCell)gridProfiles.Rows[r].Cells["Source"];
                 srcCell.Items.Clear();
                 srcCell.Items.Add("");
@@ -732,11 +732,10 @@ public class MainForm : Form
         var seps = multiline
             ? new[] { "\r\n", "\n" }
             : new[] { "," };
-        var arr  = new JArray(input
+        return new JArray(input
             .Split(seps, StringSplitOptions.RemoveEmptyEntries)
             .Select(s => s.Trim())
             .Where(s => s.Length > 0));
-        return arr;
     }
 
     // ── Start/Stop ────────────────────────────────────────────────────────────
